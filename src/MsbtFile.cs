@@ -61,6 +61,85 @@ public sealed class MsbtFile
         return file;
     }
 
+    /// <summary>The file's bytes: LBL1, ATR1, TSY1 and TXT2 made anew from Messages, every other section as read.</summary>
+    public byte[] Write()
+    {
+        var bytes = new List<byte>(header);
+        foreach (var (magic, data) in sections)
+        {
+            byte[] body = magic switch
+            {
+                "LBL1" => WriteLabels(),
+                "ATR1" => [.. Number((uint)Messages.Count, 4), .. Number((uint)AttributeSize, 4),
+                    .. Messages.SelectMany(m => m.Attribute ?? new byte[AttributeSize]), .. attributeRest],
+                "TSY1" => [.. Messages.SelectMany(m => Number(m.Style ?? 0, 4))],
+                "TXT2" => WriteTexts(),
+                _ => data,
+            };
+            bytes.AddRange([.. System.Text.Encoding.ASCII.GetBytes(magic), .. Number((uint)body.Length, 4), .. new byte[8], .. body]);
+            while (bytes.Count % 16 != 0)
+                bytes.Add(0xAB);
+        }
+        byte[] result = [.. bytes];
+        Number((uint)result.Length, 4).CopyTo(result, 0x12);
+        return result;
+    }
+
+    /// <summary>Each label in the slot of its hash, the slots' runs in the order of their message index.</summary>
+    private byte[] WriteLabels()
+    {
+        var bySlot = Enumerable.Range(0, Messages.Count).Where(i => Messages[i].Label is not null)
+            .ToLookup(i => System.Text.Encoding.UTF8.GetBytes(Messages[i].Label!).Aggregate(0u, (hash, b) => hash * 0x492 + b) % slotCount);
+        var data = new List<byte>(Number(slotCount, 4));
+        var names = new List<byte>();
+        for (uint slot = 0; slot < slotCount; slot++)
+        {
+            data.AddRange([.. Number((uint)bySlot[slot].Count(), 4), .. Number(4 + 8 * slotCount + (uint)names.Count, 4)]);
+            foreach (int i in bySlot[slot])
+            {
+                byte[] name = System.Text.Encoding.UTF8.GetBytes(Messages[i].Label!);
+                names.AddRange([(byte)name.Length, .. name, .. Number((uint)i, 4)]);
+            }
+        }
+        return [.. data, .. names];
+    }
+
+    private byte[] WriteTexts()
+    {
+        var texts = Messages.Select(WriteRuns).ToList();
+        var data = new List<byte>(Number((uint)texts.Count, 4));
+        uint offset = 4 + 4 * (uint)texts.Count;
+        foreach (var text in texts)
+        {
+            data.AddRange(Number(offset, 4));
+            offset += (uint)text.Count;
+        }
+        return [.. data, .. texts.SelectMany(t => t)];
+    }
+
+    private List<byte> WriteRuns(MsbtMessage message)
+    {
+        var bytes = new List<byte>();
+        foreach (var run in message.Runs)
+        {
+            switch (run)
+            {
+                case MsbtText text:
+                    bytes.AddRange(TextEncoding.GetBytes(text.Text));
+                    break;
+                case MsbtTag tag:
+                    bytes.AddRange([.. Number(0x0E, CharSize), .. Number(tag.Group, 2), .. Number(tag.Type, 2),
+                        .. Number((uint)tag.Params.Length, 2), .. tag.Params]);
+                    break;
+                case MsbtTagEnd end:
+                    bytes.AddRange([.. Number(0x0F, CharSize), .. Number(end.Group, 2), .. Number(end.Type, 2)]);
+                    break;
+            }
+        }
+        bytes.AddRange(Number(0, CharSize));
+        return bytes;
+    }
+
     private byte[]? Section(string magic) => sections.Find(s => s.Magic == magic).Data;
 
     private void ReadMessages()
@@ -134,6 +213,10 @@ public sealed class MsbtFile
             text = at;
         }
     }
+
+    /// <summary>A number as size bytes in the file's byte order.</summary>
+    private byte[] Number(uint value, int size)
+        => Enumerable.Range(0, size).Select(i => (byte)(value >> 8 * (BigEndian ? size - 1 - i : i))).ToArray();
 
     /// <summary>An unsigned number of size bytes in the file's byte order.</summary>
     private uint Get(byte[] data, int at, int size)

@@ -56,7 +56,7 @@ internal static partial class MsbtTextFormat
             if (!byLabel.TryGetValue(label, out var message))
             {
                 if (!addNewLabels)
-                    throw new FormatException($"Unknown MSBT label: {label}");
+                    throw new FormatException($"Line {i + 1}: Unknown MSBT label: {label}");
                 message = new MsbtMessage
                 {
                     Label = label,

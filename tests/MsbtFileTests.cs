@@ -9,7 +9,7 @@ public class MsbtFileTests
     [InlineData(MsbtEncoding.Utf16, true)]
     [InlineData(MsbtEncoding.Utf32, false)]
     [InlineData(MsbtEncoding.Utf32, true)]
-    public void Reads_labels_attributes_styles_and_runs(MsbtEncoding encoding, bool big)
+    public void Reads_labels_attributes_styles_and_runs_and_writes_the_same_bytes_back(MsbtEncoding encoding, bool big)
     {
         MsbtRun[] runs = [new MsbtText("Héllo 😀 "), new MsbtTag(1, 2, [0xAA, 0xBB, 0xCC]), new MsbtText("x"), new MsbtTagEnd(1, 2)];
         byte[] bytes = Sample.Make(encoding, big, ("greeting", 7, runs), ("empty", 0x01020304, []));
@@ -22,5 +22,6 @@ public class MsbtFileTests
         Assert.Equal(big ? [1, 2, 3, 4] : [4, 3, 2, 1], file.Messages[1].Attribute);
         Assert.Equivalent(runs, file.Messages[0].Runs, strict: true);
         Assert.Empty(file.Messages[1].Runs);
+        Assert.Equal(bytes, file.Write());
     }
 }

@@ -78,4 +78,20 @@ public class MsbtTextFormatTests
             m3: ""
             """);
     }
+
+    [Theory]
+    [InlineData("no colon here", "Line 2 has no 'label: text' form.")]
+    [InlineData("m9: new", "Line 2: Unknown MSBT label: m9")]
+    [InlineData("m0: {{Bold}}", "Line 2 (m0): Unknown tag Bold.")]
+    [InlineData("m0: {{Size percent=\"300\"}}", "Line 2 (m0): Size: percent must be 0 to 255.")]
+    [InlineData("m0: {cmd:0xe:0:3:0x123}", "Line 2 (m0): The data of {cmd:0xe:0:3:0x123} has an odd number of hex digits.")]
+    public void Apply_reports_a_mistake_with_its_line(string line, string message)
+    {
+        var file = FileOf(MsbtEncoding.Utf16, [new MsbtText("kept")]);
+
+        var error = Assert.Throws<FormatException>(
+            () => MsbtTextFormat.Apply(file, "# a comment\n" + line, Tags, addNewLabels: false));
+
+        Assert.StartsWith(message, error.Message);
+    }
 }
