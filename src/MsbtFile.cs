@@ -33,7 +33,7 @@ public sealed class MsbtFile
     /// <summary>The size of a character: 1, 2 or 4 bytes.</summary>
     private int CharSize => 1 << (int)Encoding;
 
-    private System.Text.Encoding TextEncoding => Encoding switch
+    private System.Text.Encoding TextEncoding => field ??= Encoding switch
     {
         MsbtEncoding.Utf8 => new UTF8Encoding(false),
         MsbtEncoding.Utf16 => new UnicodeEncoding(BigEndian, false),
@@ -88,18 +88,16 @@ public sealed class MsbtFile
     /// <summary>Each label in the slot of its hash, the slots' runs in the order of their message index.</summary>
     private byte[] WriteLabels()
     {
-        var bySlot = Enumerable.Range(0, Messages.Count).Where(i => Messages[i].Label is not null)
-            .ToLookup(i => System.Text.Encoding.UTF8.GetBytes(Messages[i].Label!).Aggregate(0u, (hash, b) => hash * 0x492 + b) % slotCount);
+        var bySlot = Messages.Select((m, i) => (Index: i, Name: m.Label is { } label ? System.Text.Encoding.UTF8.GetBytes(label) : null))
+            .Where(l => l.Name is not null)
+            .ToLookup(l => l.Name!.Aggregate(0u, (hash, b) => hash * 0x492 + b) % slotCount);
         var data = new List<byte>(Number(slotCount, 4));
         var names = new List<byte>();
         for (uint slot = 0; slot < slotCount; slot++)
         {
             data.AddRange([.. Number((uint)bySlot[slot].Count(), 4), .. Number(4 + 8 * slotCount + (uint)names.Count, 4)]);
-            foreach (int i in bySlot[slot])
-            {
-                byte[] name = System.Text.Encoding.UTF8.GetBytes(Messages[i].Label!);
-                names.AddRange([(byte)name.Length, .. name, .. Number((uint)i, 4)]);
-            }
+            foreach (var (i, name) in bySlot[slot])
+                names.AddRange([(byte)name!.Length, .. name, .. Number((uint)i, 4)]);
         }
         return [.. data, .. names];
     }
