@@ -227,7 +227,7 @@ internal static partial class MsbtTextFormat
         if (end < at)
             return null;
         if (end > at)
-            parts.Add("extra=\"" + Convert.ToHexString(data.AsSpan(at, end - at)) + "\"");
+            parts.Add(ExtraName + "=\"" + Convert.ToHexString(data.AsSpan(at, end - at)) + "\"");
         return string.Join(' ', parts);
     }
 
